@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using Dalrazo.Bd.Expresiones;
+using Dalrazo.Bd.OracleClient;
 using Dalrazo.Bd.Sentencias;
 using Funcion;
 using static Dalrazo.Bd.Expresiones.Expresion;
