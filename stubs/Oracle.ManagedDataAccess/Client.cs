@@ -62,7 +62,7 @@ namespace Oracle.ManagedDataAccess.Client
     public class OracleParameter : IDbDataParameter
     {
         public OracleDbType OracleDbType { get; set; }
-        public DbType DbType { get; set; }
+        public DbType DbType { get; set; } = DbType.Object;
         public ParameterDirection Direction { get; set; } = ParameterDirection.Input;
         public bool IsNullable => true;
         public string ParameterName { get; set; }
