@@ -23,7 +23,7 @@ SQL
 
 v_version=$(ls /usr/lib/postgresql | sort -n | tail -1)
 pg_lsclusters -h | grep -q "^$v_version main" || pg_createcluster "$v_version" main >/dev/null
-pg_ctlcluster "$v_version" main start 2>/dev/null || pg_ctlcluster "$v_version" main status >/dev/null
+pg_ctlcluster "$v_version" main start >/dev/null 2>&1 || pg_ctlcluster "$v_version" main status >/dev/null
 su postgres -c psql >/dev/null <<'SQL'
 SELECT 'CREATE ROLE dalrazo LOGIN PASSWORD ''dalrazo''' WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'dalrazo')\gexec
 SELECT 'CREATE DATABASE dalrazo OWNER dalrazo' WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = 'dalrazo')\gexec

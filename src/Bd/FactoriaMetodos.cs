@@ -35,7 +35,8 @@ namespace Dalrazo.Bd
             (TDelegado)m_factoria(typeof(TDelegado), p_config);
 
         /// <summary>
-        /// p_sql's parameter names name the SQL parameters, by position after the transaction.
+        /// With "OleDb", p_sql's parameter names name the SQL parameters, by position after the
+        /// transaction; "OracleClient" takes the delegate type's own names.
         /// </summary>
         public TDelegado CrearSql<TDelegado>(Delegate p_sql, Config p_config) where TDelegado : Delegate =>
             (TDelegado)m_factoriaSql(p_sql, typeof(TDelegado), p_config);

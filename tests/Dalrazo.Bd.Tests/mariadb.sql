@@ -1,7 +1,8 @@
 DROP TABLE IF EXISTS clientes;
 CREATE TABLE clientes (id INT PRIMARY KEY, nombre VARCHAR(50) NOT NULL, saldo DECIMAL(10, 2) NULL) ENGINE = InnoDB;
 
-CREATE OR REPLACE FUNCTION sumar(a INT, b INT) RETURNS INT DETERMINISTIC RETURN a + b;
+-- BIGINT, so that the int delegate gets the long that MySqlConnector returns converted.
+CREATE OR REPLACE FUNCTION sumar(a INT, b INT) RETURNS BIGINT DETERMINISTIC RETURN a + b;
 
 CREATE OR REPLACE PROCEDURE dividir(IN dividendo INT, OUT cociente INT, INOUT resto INT)
 BEGIN
