@@ -127,8 +127,9 @@ namespace Oracle.ManagedDataAccess.Client
         internal NpgsqlCommand CrearComando(string p_texto, params OracleParameter[] p_parametros)
         {
             var v_comando = new NpgsqlCommand(p_texto, ((OracleConnection)Connection).m_conexion, ((OracleTransaction)Transaction)?.m_transaccion);
+            // Oracle sends DbType.DateTime without a time zone; for Npgsql that is DateTime2 (timestamp).
             foreach (var v_parametro in p_parametros)
-                v_comando.Parameters.Add(new NpgsqlParameter { DbType = v_parametro.DbType, Value = v_parametro.Value ?? DBNull.Value });
+                v_comando.Parameters.Add(new NpgsqlParameter { DbType = v_parametro.DbType == DbType.DateTime ? DbType.DateTime2 : v_parametro.DbType, Value = v_parametro.Value ?? DBNull.Value });
             return v_comando;
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -18,7 +19,7 @@ namespace Dalrazo.Bd.Tests
         public delegate void Dividir(IDbTransaction p_transaccion, int dividendo, out int cociente, ref int resto);
 
         [Nombre("PKG_CLIENTES.RENOMBRAR")]
-        public delegate void Renombrar(IDbTransaction p_transaccion, int p_id, string p_nombre);
+        public delegate void Renombrar(IDbTransaction p_transaccion, int p_id, string p_nombre, DateTime? p_alta);
 
         [Nombre("PKG_CLIENTES.LISTAR")]
         public delegate IEnumerable<ICliente> ListarClientes(IDbTransaction p_transaccion, decimal minimo);
@@ -40,8 +41,10 @@ namespace Dalrazo.Bd.Tests
             var v_resto = 5;
             s_factoria.Crear<Dividir>(v_config)(v_transaccion, 17, out var v_cociente, ref v_resto);
             Assert.Equal((3, 2), (v_cociente, v_resto));
-            s_factoria.Crear<Renombrar>(v_config)(v_transaccion, 2, "Luisa");
-            Assert.Equal("Luisa", Bd.Escalar(v_transaccion, "SELECT nombre FROM clientes WHERE id = ?", 2));
+            s_factoria.Crear<Renombrar>(v_config)(v_transaccion, 2, "Luisa", new DateTime(2026, 12, 14, 9, 0, 0));
+            s_factoria.Crear<Renombrar>(v_config)(v_transaccion, 3, "Marta", null);
+            Assert.Equal("Luisa 2026-12-14 09:00:00", Bd.Escalar(v_transaccion, "SELECT nombre || ' ' || alta FROM clientes WHERE id = ?", 2));
+            Assert.Equal(DBNull.Value, Bd.Escalar(v_transaccion, "SELECT alta FROM clientes WHERE id = ?", 3));
 
             var v_lineas = v_traza.Lineas;
             Assert.Contains(v_lineas, p_linea => p_linea.StartsWith("<<< PKG_CLIENTES.SUMAR() = 5   // Tiempo transcurrido: "));

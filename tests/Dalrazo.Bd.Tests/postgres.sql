@@ -1,5 +1,5 @@
 DROP TABLE IF EXISTS clientes, llamadas;
-CREATE TABLE clientes (id int PRIMARY KEY, nombre text NOT NULL, saldo numeric(10, 2));
+CREATE TABLE clientes (id int PRIMARY KEY, nombre text NOT NULL, saldo numeric(10, 2), alta timestamp DEFAULT now());
 -- One row per run of listar_clientes.
 CREATE TABLE llamadas (id serial PRIMARY KEY);
 
@@ -24,8 +24,8 @@ CREATE OR REPLACE FUNCTION pkg_clientes.dividir(dividendo int, OUT cociente int,
   SELECT dividendo / resto, dividendo % resto
 $$ LANGUAGE sql;
 
-CREATE OR REPLACE FUNCTION pkg_clientes.renombrar(p_id int, p_nombre text) RETURNS void AS $$
-  UPDATE clientes SET nombre = p_nombre WHERE id = p_id
+CREATE OR REPLACE FUNCTION pkg_clientes.renombrar(p_id int, p_nombre text, p_alta timestamp) RETURNS void AS $$
+  UPDATE clientes SET nombre = p_nombre, alta = p_alta WHERE id = p_id
 $$ LANGUAGE sql;
 
 CREATE OR REPLACE FUNCTION pkg_clientes.listar(minimo numeric) RETURNS refcursor AS $$
