@@ -41,8 +41,9 @@ namespace Dalrazo.Bd.Tests
             var v_resto = 5;
             s_factoria.Crear<Dividir>(v_config)(v_transaccion, 17, out var v_cociente, ref v_resto);
             Assert.Equal((3, 2), (v_cociente, v_resto));
-            s_factoria.Crear<Renombrar>(v_config)(v_transaccion, 2, "Luisa", new DateTime(2026, 12, 14, 9, 0, 0));
-            s_factoria.Crear<Renombrar>(v_config)(v_transaccion, 3, "Marta", null);
+            var v_renombrar = s_factoria.Crear<Renombrar>(v_config);
+            v_renombrar(v_transaccion, 2, "Luisa", new DateTime(2026, 12, 14, 9, 0, 0));
+            v_renombrar(v_transaccion, 3, "Marta", null);
             Assert.Equal("Luisa 2026-12-14 09:00:00", Bd.Escalar(v_transaccion, "SELECT nombre || ' ' || alta FROM clientes WHERE id = ?", 2));
             Assert.Equal(DBNull.Value, Bd.Escalar(v_transaccion, "SELECT alta FROM clientes WHERE id = ?", 3));
 
