@@ -128,9 +128,9 @@ namespace Dalrazo.Bd.Expresiones
         public string Nombre { get; }
         public Type Tipo { get; }
         public Direccion Direccion { get; }
-        public bool DeEntrada => (Direccion & Direccion.Entrada) != 0;
-        public bool DeSalida => (Direccion & Direccion.Salida) != 0;
-        public bool DeEntradaSalida => DeEntrada && DeSalida;
+        public bool DeEntrada => Direccion == Direccion.Entrada;
+        public bool DeSalida => Direccion == Direccion.Salida;
+        public bool DeEntradaSalida => Direccion == (Direccion.Entrada | Direccion.Salida);
 
         public void Generar(ILGenerator p_il)
         {

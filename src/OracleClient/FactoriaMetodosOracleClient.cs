@@ -605,7 +605,7 @@ namespace Dalrazo.Bd.OracleClient
             var v_parametros = p_parametros.Skip(1) // saltamos el parámetro transacción
                                            .Select(p_parametro => new {Parametro= Expresion.Parametro(p_parametro), ParametroBd= new Variable(typeof(IDataParameter)), Descriptor= ObtenerDescriptor(p_tipos, p_parametro.ParameterType)})
                                            .ToArray();
-            var v_parametrosDeSalida = v_parametros.Where(p_parametro => p_parametro.Parametro.DeSalida);
+            var v_parametrosDeSalida = v_parametros.Where(p_parametro => p_parametro.Parametro.DeSalida || p_parametro.Parametro.DeEntradaSalida);
             Variable v_resultado = null;
             IDescriptorTipo v_descriptorResultado = null;
             Variable v_parametroResultado = null;

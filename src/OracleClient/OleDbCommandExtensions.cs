@@ -16,11 +16,22 @@ namespace Dalrazo.Bd.OracleClient
                     (match) =>
                     {
                         // Parameters are looked up by name without the leading "@"; a placeholder
-                        // used twice gets a separate copy each time, so the list matches the "?"
+                        // used again gets a separate copy each time, so the list matches the "?"
                         // markers one for one.
                         IDbDataParameter parameter = command.Parameters.OfType<IDbDataParameter>().FirstOrDefault(a =>
                                                          "@" + a.ParameterName == match.Groups[1].Value);
-                        if (parameter != null)
+                        if (parameter == null)
+                        {
+                            // An "@" that names no parameter (a database link, a variable) stays.
+                            return match.Value;
+                        }
+                        if (!newParameters.Contains(parameter))
+                        {
+                            // The first use keeps the caller's own parameter, so it receives any
+                            // output value.
+                            newParameters.Add(parameter);
+                        }
+                        else
                         {
                             int index = newParameters.Count;
                             IDbDataParameter newParameter = command.CreateParameter();

@@ -52,7 +52,7 @@ namespace Dalrazo.Bd.Tests
             using var v_transaccion = Bd.TransaccionMariaDb();
             using var v_comando = v_transaccion.Connection.CreateCommand();
             v_comando.Transaction = v_transaccion;
-            v_comando.CommandText = "SELECT count(*) FROM clientes WHERE id = @otro OR id = @id OR id = @otro + 10";
+            v_comando.CommandText = "SELECT count(*) FROM clientes WHERE id = @otro OR id = @id OR id = @otro + 10 OR nombre = 'luis@correo.es'";
             foreach (var (v_nombre, v_valor) in new[] { ("id", 1), ("otro", 3) })
             {
                 var v_parametro = v_comando.CreateParameter();
@@ -61,9 +61,13 @@ namespace Dalrazo.Bd.Tests
                 v_comando.Parameters.Add(v_parametro);
             }
 
+            var v_originales = v_comando.Parameters.Cast<IDataParameter>().ToArray();
+
             v_comando.ConvertNamedParametersToPositionalParameters();
 
-            Assert.Equal("SELECT count(*) FROM clientes WHERE id = ? OR id = ? OR id = ? + 10", v_comando.CommandText);
+            Assert.Equal("SELECT count(*) FROM clientes WHERE id = ? OR id = ? OR id = ? + 10 OR nombre = 'luis@correo.es'", v_comando.CommandText);
+            Assert.Same(v_originales[1], v_comando.Parameters[0]);
+            Assert.Same(v_originales[0], v_comando.Parameters[1]);
             Assert.Equal(new object[] { 3, 1, 3 }, v_comando.Parameters.Cast<IDataParameter>().Select(p_parametro => p_parametro.Value));
             Assert.Equal(2L, v_comando.ExecuteScalar());
         }
