@@ -14,7 +14,7 @@ namespace Dalrazo.Bd.Tests
     }
 
     /// <summary>
-    /// J2: OleDb stored procedures returning rows, on PostgreSQL through Npgsql.
+    /// OleDb stored procedures returning rows, on PostgreSQL through Npgsql.
     /// </summary>
     public class OleDbEnumerableTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace Dalrazo.Bd.Tests
 {
     /// <summary>
-    /// J1: OleDb stored-procedure calls, on MariaDB through MySqlConnector.
+    /// OleDb stored-procedure calls, on MariaDB through MySqlConnector.
     /// </summary>
     public class OleDbProcedimientoTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace Dalrazo.Bd.Tests
 {
     /// <summary>
-    /// J3 and J7: OleDb SQL text returning rows, and the named-to-positional conversion, on
+    /// OleDb SQL text returning rows, and the named-to-positional conversion, on
     /// MariaDB through MySqlConnector.
     /// </summary>
     public class OleDbSqlTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace Dalrazo.Bd.Tests
 {
     /// <summary>
-    /// J4, J5 and J6: the OracleClient flavour, on the stand-in Oracle client over PostgreSQL.
+    /// The OracleClient flavour, on the stand-in Oracle client over PostgreSQL.
     /// </summary>
     public class OracleClientTests
     {
