@@ -95,7 +95,7 @@ namespace Dalrazo.Bd.OleDb {
         // Empty.DefaultIfEmpty(x) yields exactly one x, so the transaction parameter always comes
         // first, followed by the delegate's other parameters. That matches the enumerator
         // constructor signature.
-        var v_parametros = Enumerable.Empty <IParametro> ().DefaultIfEmpty (v_parametroTransaccion).Concat (v_parametrosFuncion.Cast <IParametro> ()).ToArray ();
+        var v_parametros = Enumerable.Empty <IParametro> ().DefaultIfEmpty (v_parametroTransaccion).Concat (v_parametrosFuncion).ToArray ();
         v_metodoDinamico = new MetodoDinamico (p_especificacionMetodo, p_this =>
           Sentencia.Return (Instancia (p_tipoEnumerador, v_parametros))
         );
@@ -155,7 +155,7 @@ namespace Dalrazo.Bd.OleDb {
         p_this => Sentencia.Return (Expresion.Campo (p_this, v_current))).Sobrecarga (typeof (System.Collections.IEnumerator).GetProperty ("Current").GetGetMethod ())));
       // Reset throws, because a forward-only data reader cannot be rewound. Enumerate again
       // through GetEnumerator instead.
-      v_enumerador.Insertar ((IMetodo) new Metodo ("Reset", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (void), DefinicionParametroMetodo.ParametrosVacios,
+      v_enumerador.Insertar (new Metodo ("Reset", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (void), DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Luego (Sentencia.Throw (Instancia (typeof (NotSupportedException))), Sentencia.Return ())));
       v_enumerador.Insertar (new Propiedad ("Current", PropertyAttributes.None, new Metodo ("get_Current", MethodAttributes.Private | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName, v_tipoResultado__IEnumerator_Current,
         DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return (Expresion.Campo (p_this, v_current))).Sobrecarga (v_tipoEnumerator.GetProperty ("Current").GetGetMethod ())));
@@ -165,17 +165,17 @@ namespace Dalrazo.Bd.OleDb {
       CrearMetodo__IEnumerator_MoveNext (p_tipos, p_nombreFuncion, p_tipoResultado, p_parametros, p_tipoElemento, v_enumerador, v_campos, v_estado, v_current, v_comando, v_dataReader, p_config);
       // Only the typed enumeration path is supported; the non-generic GetEnumerator throws
       // NotSupportedException.
-      v_enumerador.Insertar ((IMetodo) new Metodo ("GetEnumerator", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (System.Collections.IEnumerator), DefinicionParametroMetodo.ParametrosVacios,
+      v_enumerador.Insertar (new Metodo ("GetEnumerator", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (System.Collections.IEnumerator), DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Luego (Sentencia.Throw (Instancia (typeof (NotSupportedException))), Sentencia.Return ())));
       // The typed GetEnumerator always returns a new instance built from the same field values, so
       // each foreach runs the query again with its own command and reader. The instance returned
       // by the delegate is itself never enumerated directly.
-      v_enumerador.Insertar ((IMetodo) new Metodo ("GetEnumerator", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, v_tipoEnumerator, DefinicionParametroMetodo.ParametrosVacios,
+      v_enumerador.Insertar (new Metodo ("GetEnumerator", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, v_tipoEnumerator, DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Return (Instancia (v_constructor, v_campos.Select (p_campo => Expresion.Campo (p_this, p_campo)).ToArray ()))).Sobrecarga (v_tipoEnumerable.GetMethod ("GetEnumerator")));
       // The reader is disposed before the command that produced it, and each field is set to null
       // afterwards, so calling Dispose twice does nothing the second time. The closing trace line
       // is written on every call.
-      v_enumerador.Insertar ((IMetodo) new Metodo ("Dispose", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (void), DefinicionParametroMetodo.ParametrosVacios,
+      v_enumerador.Insertar (new Metodo ("Dispose", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (void), DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Luego (Sentencia.Luego (Sentencia.Luego ( Sentencia.Si (No(Igual(Expresion.Campo (p_this, v_dataReader), Nulo)),
           Sentencia.Luego (Sentencia.Llamada (Expresion.Campo (p_this, v_dataReader), "Dispose", typeof (IDisposable)), Sentencia.Asignacion (Expresion.Campo (p_this, v_dataReader), Nulo))),
           Sentencia.Si (No(Igual(Expresion.Campo (p_this, v_comando), Nulo)),
@@ -210,7 +210,7 @@ namespace Dalrazo.Bd.OleDb {
       // Every call, including the first, then reads one row. When Read returns false it returns
       // false and leaves the reader open until Dispose. The query therefore runs only on the first
       // MoveNext, not when the delegate is invoked.
-      p_enumerador.Insertar ((IMetodo) new Metodo ("MoveNext", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (bool), DefinicionParametroMetodo.ParametrosVacios, p_this =>
+      p_enumerador.Insertar (new Metodo ("MoveNext", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (bool), DefinicionParametroMetodo.ParametrosVacios, p_this =>
         Sentencia.Luego (Sentencia.Luego (Sentencia.LuegoSi (Sentencia.Luego (Sentencia.Luego (
           Sentencia.Si (Igual (Expresion.Campo (p_this, p_estado), Entero (0)),
             Sentencia.Luego (Sentencia.LuegoSi (Sentencia.LuegoSi (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (
@@ -270,7 +270,7 @@ namespace Dalrazo.Bd.OleDb {
       // Parameter index p_indice + 1 skips this. For example, the third property is stored from
       // constructor argument 3.
       v_tipo.Insertar (new Constructor (MethodAttributes.Family | MethodAttributes.FamANDAssem | MethodAttributes.HideBySig | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, CallingConventions.HasThis, v_tipo.builder, v_propiedades.Select (p_propiedad => p_propiedad.PropertyType).ToArray (), p_this => Sentencia.Luego (Sentencia.Luego (Sentencia.Nop (), v_campos.Select ((p_campo, p_indice) => new {
-        Parametro = Expresion.Parametro (p_indice + 1, p_campo.Nombre, p_campo.Tipo, Direccion.Entrada, (IDecorable) null),
+        Parametro = Expresion.Parametro (p_indice + 1, p_campo.Nombre, p_campo.Tipo, Direccion.Entrada, null),
         Campo = Expresion.Campo (p_this, p_campo)
       }).Select (p_par => Sentencia.Asignacion (p_par.Campo, p_par.Parametro))), Sentencia.Return ())));
 
@@ -297,7 +297,7 @@ namespace Dalrazo.Bd.OleDb {
 
         var v_parametroTransaccion = new ParametroTransaccion ();
         var v_parametrosFuncion = p_especificacionMetodo.GetParameters ().Skip (1).Select (p_info => Expresion.Parametro (p_info)).ToArray ();
-        var v_parametros = Enumerable.Empty <IParametro> ().DefaultIfEmpty (v_parametroTransaccion).Concat (v_parametrosFuncion.Cast <IParametro> ()).ToArray ();
+        var v_parametros = Enumerable.Empty <IParametro> ().DefaultIfEmpty (v_parametroTransaccion).Concat (v_parametrosFuncion).ToArray ();
         v_metodoDinamico = new MetodoDinamico (p_especificacionMetodo, p_this =>
           Sentencia.Return (Instancia (p_tipoEnumerador, v_parametros))
         );
@@ -348,18 +348,18 @@ namespace Dalrazo.Bd.OleDb {
 
       v_enumerador.Insertar (new Propiedad ("Current", PropertyAttributes.None, new Metodo ("get_Current", MethodAttributes.Private | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName, typeof (object), DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Return (Expresion.Campo (p_this, v_current))).Sobrecarga (typeof (System.Collections.IEnumerator).GetProperty ("Current").GetGetMethod ())));
-      v_enumerador.Insertar ((IMetodo) new Metodo ("Reset", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (void), DefinicionParametroMetodo.ParametrosVacios,
+      v_enumerador.Insertar (new Metodo ("Reset", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (void), DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Luego (Sentencia.Throw (Instancia (typeof (NotSupportedException))), Sentencia.Return ())));
       v_enumerador.Insertar (new Propiedad ("Current", PropertyAttributes.None, new Metodo ("get_Current", MethodAttributes.Private | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName, v_tipoResultado__IEnumerator_Current,
         DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return (Expresion.Campo (p_this, v_current))).Sobrecarga (v_tipoEnumerator.GetProperty ("Current").GetGetMethod ())));
 
       // The SQL delegate is passed on only so its parameter names can be used.
       CrearMetodo__IEnumerator_MoveNextSql (p_tipos, p_nombreFuncion, p_tipoResultado, p_parametros, p_sql, p_tipoElemento, v_enumerador, v_campos, v_estado, v_current, v_comando, v_dataReader);
-      v_enumerador.Insertar ((IMetodo) new Metodo ("GetEnumerator", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (System.Collections.IEnumerator), DefinicionParametroMetodo.ParametrosVacios,
+      v_enumerador.Insertar (new Metodo ("GetEnumerator", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (System.Collections.IEnumerator), DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Luego (Sentencia.Throw (Instancia (typeof (NotSupportedException))), Sentencia.Return ())));
-      v_enumerador.Insertar ((IMetodo) new Metodo ("GetEnumerator", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, v_tipoEnumerator, DefinicionParametroMetodo.ParametrosVacios,
+      v_enumerador.Insertar (new Metodo ("GetEnumerator", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, v_tipoEnumerator, DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Return (Instancia (v_constructor, v_campos.Select (p_campo => Expresion.Campo (p_this, p_campo)).ToArray ()))).Sobrecarga (v_tipoEnumerable.GetMethod ("GetEnumerator")));
-      v_enumerador.Insertar ((IMetodo) new Metodo ("Dispose", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (void), DefinicionParametroMetodo.ParametrosVacios,
+      v_enumerador.Insertar (new Metodo ("Dispose", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (void), DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Luego (Sentencia.Luego (Sentencia.Luego ( Sentencia.Si (No(Igual(Expresion.Campo (p_this, v_dataReader), Nulo)),
           Sentencia.Luego (Sentencia.Llamada (Expresion.Campo (p_this, v_dataReader), "Dispose", typeof (IDisposable)), Sentencia.Asignacion (Expresion.Campo (p_this, v_dataReader), Nulo))),
           Sentencia.Si (No(Igual(Expresion.Campo (p_this, v_comando), Nulo)),
@@ -394,7 +394,7 @@ Tuple.Create(p_parametro, p_campo, new Variable(typeof(System.Data.IDataParamete
       // text comes from the second constructor field, and named parameters are converted to
       // positional ones before the command is stored. The header and row traces here are emitted
       // on every run.
-      p_enumerador.Insertar ((IMetodo) new Metodo ("MoveNext", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (bool), DefinicionParametroMetodo.ParametrosVacios, p_this =>
+      p_enumerador.Insertar (new Metodo ("MoveNext", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (bool), DefinicionParametroMetodo.ParametrosVacios, p_this =>
         Sentencia.Luego (Sentencia.LuegoSi (Sentencia.LuegoSi (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (
           Sentencia.Si (Igual (Expresion.Campo (p_this, p_estado), Entero (0)),
             Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (
@@ -460,9 +460,9 @@ Tuple.Create(p_parametro, p_campo, new Variable(typeof(System.Data.IDataParamete
       // execution, and traced afterwards.
       var v_parametrosDeSalida = v_parametros.Where (p_parametro => p_parametro.Parametro.DeSalida || p_parametro.Parametro.DeEntradaSalida).ToArray ();
 
-      var v_resultado = (Variable) null;
-      var v_descriptorResultado = (IDescriptorTipo) null;
-      var v_parametroResultado = (Variable) null;
+      Variable v_resultado = null;
+      IDescriptorTipo v_descriptorResultado = null;
+      Variable v_parametroResultado = null;
       // The return value is received through a ReturnValue parameter, which is added to the
       // collection before any argument parameters.
       if (!p_metodo.ReturnType.Equals (typeof (void))) {

@@ -97,7 +97,7 @@ namespace Dalrazo.Bd.OracleClient
                                                    .DefaultIfEmpty(v_parametroTransaccion)
                                                    .Concat(p_especificacionMetodo.GetParameters()
                                                                                 .Skip(1)
-                                                                                .Select(p_info => Expresion.Parametro(p_info)).Cast<IParametro>())
+                                                                                .Select(p_info => Expresion.Parametro(p_info)))
                                                    .ToArray();
                        // The generated delegate body only constructs the enumerator and returns
                        // it. No database work happens until the caller's first MoveNext, so an
@@ -157,7 +157,7 @@ namespace Dalrazo.Bd.OracleClient
                                                                                                Sentencia.Return(Expresion.Campo(p_this, v_current))))
                                 .Sobrecarga(typeof(System.Collections.IEnumerator).GetProperty("Current").GetGetMethod()));
             // Reset is not supported because the underlying data reader is forward-only.
-            v_enumerador.Insertar((IMetodo)new Metodo("Reset",
+            v_enumerador.Insertar(new Metodo("Reset",
                                                  (  MethodAttributes.Public 
                                                   | MethodAttributes.Final
                                                   | MethodAttributes.HideBySig 
@@ -179,7 +179,7 @@ namespace Dalrazo.Bd.OracleClient
             CrearMetodo__IEnumerator_MoveNext(p_tipos, p_nombreFuncion, p_tipoResultado, p_parametros, p_tipoElemento, v_enumerador, v_campos, v_estado, v_current, v_comando, v_oracleRefCursor, v_dataReader, p_config);
             // The non-generic GetEnumerator throws NotSupportedException. Only the generic
             // GetEnumerator (used by foreach and LINQ) works.
-            v_enumerador.Insertar((IMetodo)new Metodo("GetEnumerator",
+            v_enumerador.Insertar(new Metodo("GetEnumerator",
                                                  (  MethodAttributes.Public 
                                                   | MethodAttributes.Final
                                                   | MethodAttributes.HideBySig 
@@ -190,7 +190,7 @@ namespace Dalrazo.Bd.OracleClient
                                                   p_this => Sentencia.Luego(Sentencia.Throw(Expresion.Instancia(typeof(NotSupportedException))), Sentencia.Return())));
             // The constructor is re-invoked with the stored field values. This gives a new
             // enumerator in state 0 that will execute the procedure again.
-            v_enumerador.Insertar((IMetodo)new Metodo("GetEnumerator",
+            v_enumerador.Insertar(new Metodo("GetEnumerator",
                                                  (  MethodAttributes.Public 
                                                   | MethodAttributes.Final
                                                   | MethodAttributes.HideBySig 
@@ -203,7 +203,7 @@ namespace Dalrazo.Bd.OracleClient
             // Resources are released in a fixed order: the ref cursor, then the reader, then the
             // command. Each field is nulled so that a second Dispose does nothing. The closing
             // "<<<" trace line is written even if MoveNext was never called.
-            v_enumerador.Insertar((IMetodo)new Metodo("Dispose", 
+            v_enumerador.Insertar(new Metodo("Dispose", 
                                                  (  MethodAttributes.Public 
                                                   | MethodAttributes.Final
                                                   | MethodAttributes.HideBySig 
@@ -289,7 +289,7 @@ namespace Dalrazo.Bd.OracleClient
                                          .Luego(Sentencia.Asignacion(Expresion.Propiedad(v_comando, "CommandType", typeof(IDbCommand)), Expresion.Entero((int)CommandType.StoredProcedure)))
                                          .Luego(Sentencia.Asignacion(Expresion.Propiedad(v_comando, "CommandText", typeof(IDbCommand)), Expresion.Texto(p_nombreFuncion)))
                                          .Luego(Sentencia.Asignacion(v_coleccionParametros, Expresion.Propiedad(v_comando, "Parameters", typeof(IDbCommand))))
-                                         .Luego(v_parametros.Select(p_parametro => (ISentencia)Sentencia.Asignacion(p_parametro.ParametroBd, Expresion.Llamada(v_comando, "CreateParameter", typeof(IDbCommand)))
+                                         .Luego(v_parametros.Select(p_parametro => Sentencia.Asignacion(p_parametro.ParametroBd, Expresion.Llamada(v_comando, "CreateParameter", typeof(IDbCommand)))
                                                                                                  .Luego(Sentencia.Llamada(v_coleccionParametros, "Add", typeof(System.Collections.IList), p_parametro.ParametroBd))
                                                                                                  .Luego(DescriptorTipo.InicializacionParametroBd(p_parametro.Descriptor, p_parametro.ParametroBd, p_parametro.Parametro))
                                                                                                  .Luego(Sentencia.Asignacion(Expresion.Propiedad(p_parametro.ParametroBd, "Value", typeof(IDataParameter)), p_parametro.Descriptor.ComoValorBd(Expresion.Campo(p_this, p_parametro.Campo))))))
@@ -397,7 +397,7 @@ namespace Dalrazo.Bd.OracleClient
                                                     .DefaultIfEmpty(v_parametroTransaccion)
                                                     .Concat(p_especificacionMetodo.GetParameters()
                                                                                     .Skip(1)
-                                                                                    .Select(p_info => Expresion.Parametro(p_info)).Cast<IParametro>())
+                                                                                    .Select(p_info => Expresion.Parametro(p_info)))
                                                     .ToArray();
                        v_metodoDinamico = new MetodoDinamico(p_especificacionMetodo, p_this => Sentencia.Return(Expresion.Instancia(p_tipoEnumerador, v_parametros)));
                     })
@@ -441,7 +441,7 @@ namespace Dalrazo.Bd.OracleClient
                                                                                  typeof(object), DefinicionParametroMetodo.ParametrosVacios, p_this => 
                                                                                                Sentencia.Return(Expresion.Campo(p_this, v_current))))
                                 .Sobrecarga(typeof(System.Collections.IEnumerator).GetProperty("Current").GetGetMethod()));
-            v_enumerador.Insertar((IMetodo)new Metodo("Reset",
+            v_enumerador.Insertar(new Metodo("Reset",
                                                  (  MethodAttributes.Public 
                                                   | MethodAttributes.Final
                                                   | MethodAttributes.HideBySig 
@@ -461,7 +461,7 @@ namespace Dalrazo.Bd.OracleClient
                                                                                  v_tipoRegistro, DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return(Expresion.Campo(p_this, v_current))))
                                 .Sobrecarga(v_tipoEnumeradorGenerico.GetProperty("Current").GetGetMethod()));
             CrearMetodo__IEnumerator_MoveNextSql(p_tipos, p_nombreFuncion, p_tipoResultado, p_parametros, p_tipoElemento, v_enumerador, v_campos, v_estado, v_current, v_comando, v_dataReader);
-            v_enumerador.Insertar((IMetodo)new Metodo("GetEnumerator",
+            v_enumerador.Insertar(new Metodo("GetEnumerator",
                                                  (  MethodAttributes.Public 
                                                   | MethodAttributes.Final
                                                   | MethodAttributes.HideBySig 
@@ -470,7 +470,7 @@ namespace Dalrazo.Bd.OracleClient
                                                   typeof(System.Collections.IEnumerator),
                                                   DefinicionParametroMetodo.ParametrosVacios,
                                                   p_this => Sentencia.Luego(Sentencia.Throw(Expresion.Instancia(typeof(NotSupportedException))), Sentencia.Return())));
-            v_enumerador.Insertar((IMetodo)new Metodo("GetEnumerator",
+            v_enumerador.Insertar(new Metodo("GetEnumerator",
                                                  (  MethodAttributes.Public 
                                                   | MethodAttributes.Final
                                                   | MethodAttributes.HideBySig 
@@ -480,7 +480,7 @@ namespace Dalrazo.Bd.OracleClient
                                                   DefinicionParametroMetodo.ParametrosVacios,
                                                   p_this => Sentencia.Return(Expresion.Instancia(v_constructor, v_campos.Select(p_campo => Expresion.Campo(p_this, p_campo)).ToArray())))
                                 .Sobrecarga(v_tipoEnumerableGenerico.GetMethod("GetEnumerator")));
-            v_enumerador.Insertar((IMetodo)new Metodo("Dispose", 
+            v_enumerador.Insertar(new Metodo("Dispose", 
                                                  (  MethodAttributes.Public 
                                                   | MethodAttributes.Final
                                                   | MethodAttributes.HideBySig 
@@ -551,7 +551,7 @@ namespace Dalrazo.Bd.OracleClient
                                              .Luego(Sentencia.Asignacion(Expresion.Propiedad(v_comando, "CommandType", typeof(IDbCommand)), Expresion.Entero((int)CommandType.Text)))
                                              .Luego(Sentencia.Asignacion(Expresion.Propiedad(v_comando, "CommandText", typeof(IDbCommand)), v_sql))
                                              .Luego(Sentencia.Asignacion(v_coleccionParametros, Expresion.Propiedad(v_comando, "Parameters", typeof(IDbCommand))))
-                                             .Luego(v_parametros.Skip(1).Select(p_parametro => (ISentencia)Sentencia.Asignacion(p_parametro.ParametroBd, Expresion.Llamada(v_comando, "CreateParameter", typeof(IDbCommand)))
+                                             .Luego(v_parametros.Skip(1).Select(p_parametro => Sentencia.Asignacion(p_parametro.ParametroBd, Expresion.Llamada(v_comando, "CreateParameter", typeof(IDbCommand)))
                                                                                                               .Luego(Sentencia.Llamada(v_coleccionParametros, "Add", typeof(System.Collections.IList), p_parametro.ParametroBd))
                                                                                                               .Luego(Sentencia.Asignacion(Expresion.Propiedad(p_parametro.ParametroBd, "ParameterName", typeof(IDataParameter)), Expresion.Texto(p_parametro.Parametro.Name)))
                                                                                                               .Luego(DescriptorTipo.InicializacionParametroBd(p_parametro.Descriptor, p_parametro.ParametroBd, p_parametro.Parametro))
@@ -639,7 +639,7 @@ namespace Dalrazo.Bd.OracleClient
                                                                                         , Sentencia.Llamada(v_coleccionParametros, "Add", typeof(System.Collections.IList), v_parametroResultado))
                                                                         , DescriptorTipo.InicializacionParametroBd(v_descriptorResultado, v_parametroResultado, p_metodo.ReturnParameter))
                                                         , Sentencia.Asignacion(Expresion.Propiedad(v_parametroResultado, "Direction", typeof(IDataParameter)), Expresion.Entero((int)ParameterDirection.ReturnValue))))
-                                    .Luego(v_parametros.Select(p_parametro => (ISentencia)
+                                    .Luego(v_parametros.Select(p_parametro =>
                                                 Sentencia.LuegoSi(Sentencia.Luego(Sentencia.Luego(Sentencia.Luego(Sentencia.Luego(Sentencia.Asignacion(p_parametro.ParametroBd, Expresion.Llamada(v_comando, "CreateParameter", typeof(IDbCommand)))
                                                                                                                                 , Sentencia.Llamada(v_coleccionParametros, "Add", typeof(System.Collections.IList), p_parametro.ParametroBd))
                                                                                                                 , Sentencia.Asignacion(Expresion.Propiedad(p_parametro.ParametroBd, "ParameterName", typeof(IDataParameter)), Expresion.Texto(p_parametro.Parametro.Nombre)))
