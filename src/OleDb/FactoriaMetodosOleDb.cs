@@ -37,8 +37,7 @@ namespace Dalrazo.Bd.OleDb {
       else
         v_metodoDinamico = CrearMetodoNonQuery (p_tipos, v_nombreFuncion, v_especificacionMetodo, v_parametros, p_config);
 
-      var v_delegado = v_metodoDinamico.GenerarDelegado (p_tipoDelegado);
-      return v_delegado;
+      return v_metodoDinamico.GenerarDelegado (p_tipoDelegado);
     }
 
     /// <summary>
@@ -60,8 +59,7 @@ namespace Dalrazo.Bd.OleDb {
       else
         throw new NotImplementedException ();
 
-      var v_delegado = v_metodoDinamico.GenerarDelegado (p_tipoDelegado);
-      return v_delegado;
+      return v_metodoDinamico.GenerarDelegado (p_tipoDelegado);
     }
 
     /// <summary>
@@ -71,8 +69,7 @@ namespace Dalrazo.Bd.OleDb {
     /// </summary>
     static IDescriptorTipo ObtenerDescriptor (IDictionary<Type, IDescriptorTipo> p_tipos, Type p_tipo) {
       if (p_tipo.IsByRef) p_tipo = p_tipo.GetElementType ();
-      var v_descriptor = p_tipos[p_tipo];
-      return v_descriptor;
+      return p_tipos[p_tipo];
     }
 
     static MetodoDinamico CrearMetodoEnumerable (IDictionary<Type, IDescriptorTipo> p_tipos, string p_nombreFuncion,
@@ -479,7 +476,7 @@ Tuple.Create(p_parametro, p_campo, new Variable(typeof(System.Data.IDataParamete
       // The trace lists output parameters by name only and input-output ones as name:=value.
       // FormatoLiteral wraps a {n} placeholder, so the descriptor decides how each literal looks.
       // With arguments a and out b, the text becomes ">>> F({0}, b)".
-      var v_metodoDinamico = new MetodoDinamico (p_metodo, p_this => Sentencia.Luego (Sentencia.LuegoSi (Sentencia.LuegoSi (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (
+      return new MetodoDinamico (p_metodo, p_this => Sentencia.Luego (Sentencia.LuegoSi (Sentencia.LuegoSi (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (Sentencia.Luego (
         Sentencia.LuegoSi (Sentencia.LuegoSi (Sentencia.Nop (), v_parametros.Any (), () => Sentencia.Llamada ("WriteLine", typeof (Trace), Expresion.Llamada ("Format", typeof (string), Expresion.Propiedad ("InvariantCulture", typeof (CultureInfo)), Texto (string.Format (">>> {0}({1})", p_nombreFuncion, v_parametros.Select ((v_parametro, p_indice) => {
         if (v_parametro.Parametro.DeSalida || v_parametro.Parametro.DeEntradaSalida) {
           if (v_parametro.Parametro.DeEntradaSalida)
@@ -520,8 +517,6 @@ Tuple.Create(p_parametro, p_campo, new Variable(typeof(System.Data.IDataParamete
         p_metodo.ReturnType != typeof (void), () => Sentencia.Llamada ("WriteLine", typeof (Trace), Expresion.Llamada ("Format", typeof (string), Expresion.Propiedad ("InvariantCulture", typeof (CultureInfo)), Texto (string.Format ("<<< {0}() = {1}   // Tiempo transcurrido: {{1}}", p_nombreFuncion, string.Format (v_descriptorResultado.FormatoLiteral, "{0}"))), Array <object> (ComoReferencia (ComoValorNet (Expresion.Propiedad (v_parametroResultado, "Value", typeof (System.Data.IDataParameter)), v_descriptorResultado)), ComoReferencia (Expresion.Propiedad (v_crono, "Elapsed", typeof (Stopwatch))))))),
         p_metodo.ReturnType == typeof (void), () => Sentencia.Llamada ("WriteLine", typeof (Trace), Expresion.Llamada ("Format", typeof (string), Texto (string.Format ("<<< {0}()   // Tiempo transcurrido: {{0}}", p_nombreFuncion)), ComoReferencia (Expresion.Propiedad (v_crono, "Elapsed", typeof (Stopwatch)))))),
         Sentencia.Return (v_resultado)));
-      return v_metodoDinamico;
-
     }
 
     /// <summary>

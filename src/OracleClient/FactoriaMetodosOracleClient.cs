@@ -35,8 +35,7 @@ namespace Dalrazo.Bd.OracleClient
                 v_metodoDinamico = CrearMetodoEnumerable(p_tipos, v_nombreFuncion, p_tipoDelegado, v_funcion, v_tipoResultado, v_parametros, p_config);
             else
                 v_metodoDinamico = CrearMetodoNonQuery(p_tipos, v_nombreFuncion, v_funcion, v_parametros, p_config);
-            var v_delegado = v_metodoDinamico.GenerarDelegado(p_tipoDelegado);
-            return v_delegado;
+            return v_metodoDinamico.GenerarDelegado(p_tipoDelegado);
         }
 
         public static Func<Delegate, Type, Funcion.Config, Delegate> CrearFactoriaSql(IDictionary<Type, IDescriptorTipo> p_tipos, string p_tipoConexion)
@@ -54,8 +53,7 @@ namespace Dalrazo.Bd.OracleClient
                 v_metodoDinamico = CrearMetodoEnumerableSql(p_tipos, p_tipoDelegado, v_funcion, v_tipoResultado, v_parametros, p_config);
             else
                 throw new System.NotImplementedException();
-            var v_delegado = v_metodoDinamico.GenerarDelegado(p_tipoDelegado);
-            return v_delegado;
+            return v_metodoDinamico.GenerarDelegado(p_tipoDelegado);
         }
 
         static IDescriptorTipo ObtenerDescriptor(IDictionary<Type, IDescriptorTipo> p_tipos, Type p_tipo)
@@ -67,8 +65,7 @@ namespace Dalrazo.Bd.OracleClient
             // The indexer throws KeyNotFoundException for a type with no registered descriptor.
             // Every parameter, property and return type must therefore be in the dictionary before
             // a delegate is built.
-            var v_descriptor = p_tipos[p_tipo];
-            return v_descriptor;
+            return p_tipos[p_tipo];
         }
 
         // COLECCIÓN DE REGISTROS
