@@ -127,8 +127,8 @@ namespace Dalrazo.Bd.OleDb {
       // trailing underscore.
       var v_campos = p_parametros.Select (p_parametro => v_enumerador.DefinirCampo (p_parametro.Name + "_", p_parametro.ParameterType, FieldAttributes.Private)).ToArray ();
       var v_estado = v_enumerador.DefinirCampo ("estado_", typeof (int), FieldAttributes.Private);
-      var v_tipoResultado__IEnumerator_Current = p_tipoResultado.GetGenericArguments () [0];
-      var v_current = v_enumerador.DefinirCampo ("current_", v_tipoResultado__IEnumerator_Current, FieldAttributes.Private);
+      var v_tipoRegistro = p_tipoResultado.GetGenericArguments () [0];
+      var v_current = v_enumerador.DefinirCampo ("current_", v_tipoRegistro, FieldAttributes.Private);
 
       var v_comando = v_enumerador.DefinirCampo ("command_", typeof (System.Data.IDbCommand), FieldAttributes.Private);
       var v_dataReader = v_enumerador.DefinirCampo ("dataReader_", typeof (System.Data.IDataReader), FieldAttributes.Private);
@@ -154,7 +154,7 @@ namespace Dalrazo.Bd.OleDb {
       // through GetEnumerator instead.
       v_enumerador.Insertar (new Metodo ("Reset", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (void), DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Luego (Sentencia.Throw (Instancia (typeof (NotSupportedException))), Sentencia.Return ())));
-      v_enumerador.Insertar (new Propiedad ("Current", PropertyAttributes.None, new Metodo ("get_Current", MethodAttributes.Private | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName, v_tipoResultado__IEnumerator_Current,
+      v_enumerador.Insertar (new Propiedad ("Current", PropertyAttributes.None, new Metodo ("get_Current", MethodAttributes.Private | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName, v_tipoRegistro,
         DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return (Expresion.Campo (p_this, v_current))).Sobrecarga (v_tipoEnumerator.GetProperty ("Current").GetGetMethod ())));
 
       // MoveNext is added after the fields and constructor because it reads and writes those
@@ -199,7 +199,7 @@ namespace Dalrazo.Bd.OleDb {
       // Each result property is paired with its ordinal. Row values are read by column position,
       // so the property order of the element interface must match the column order returned by the
       // procedure.
-      var v_propiedades_ = v_propiedades.Select ((p_propiedad, p_indice) => Tuple.Create (FactoriaMetodosOleDb.ObtenerDescriptor (p_tipos, p_propiedad.PropertyType), p_indice)).ToArray ();
+      var v_descriptores = v_propiedades.Select ((p_propiedad, p_indice) => Tuple.Create (FactoriaMetodosOleDb.ObtenerDescriptor (p_tipos, p_propiedad.PropertyType), p_indice)).ToArray ();
       var v_resultado = new Variable (typeof (bool));
 
       // MoveNext is a two-state machine held in estado_. In state 0 it builds the stored-procedure
@@ -245,7 +245,7 @@ namespace Dalrazo.Bd.OleDb {
           p_config.Traza, () => Sentencia.Llamada ("WriteLine", typeof (Trace), Expresion.Llamada ("Format", typeof (string), Expresion.Propiedad ("InvariantCulture", typeof (CultureInfo)),
             Texto (string.Format ("    {0}", v_propiedades.Select ((propertyInfo, index) => "{" + index.ToString () + "}").Aggregate ((p_anterior, p_siguiente) => p_anterior + "\t" + p_siguiente))),
             Array <object> (v_propiedades.Select ((p_propiedad, p_indice) => Expresion.Llamada (v_dataReader, "get_Item", typeof (System.Data.IDataRecord), Entero (p_indice))).ToArray ())))),
-          Sentencia.Asignacion (Expresion.Campo (p_this, p_current), Instancia (p_tipoElemento, v_propiedades_.Select (p_propiedad => ComoValorNet (Expresion.Llamada (v_dataReader, "get_Item", typeof (System.Data.IDataRecord), Entero (p_propiedad.Item2)), p_propiedad.Item1)).ToArray ()))),
+          Sentencia.Asignacion (Expresion.Campo (p_this, p_current), Instancia (p_tipoElemento, v_descriptores.Select (p_propiedad => ComoValorNet (Expresion.Llamada (v_dataReader, "get_Item", typeof (System.Data.IDataRecord), Entero (p_propiedad.Item2)), p_propiedad.Item1)).ToArray ()))),
         Sentencia.Return (Entero (1)))));
     }
 
@@ -256,10 +256,10 @@ namespace Dalrazo.Bd.OleDb {
     /// defined against it.
     /// </summary>
     static void CrearTipoElemento (Modulo p_modulo, Type p_tipoDelegado, Type p_tipoResultado, Config p_config, Action <Type> p_callback) {
-      var v_tipoResult__IEnumerator_Current = p_tipoResultado.GetGenericArguments ();
-      var v_tipo = p_modulo.DefinirTipo (p_tipoDelegado.Name + "_Item", TypeAttributes.Sealed, typeof (object), v_tipoResult__IEnumerator_Current, p_callback);
+      var v_tipoRegistro = p_tipoResultado.GetGenericArguments ();
+      var v_tipo = p_modulo.DefinirTipo (p_tipoDelegado.Name + "_Item", TypeAttributes.Sealed, typeof (object), v_tipoRegistro, p_callback);
 
-      var v_propiedades = v_tipoResult__IEnumerator_Current.SelectMany (p_tipoElemento => p_tipoElemento.GetProperties ()).ToArray ();
+      var v_propiedades = v_tipoRegistro.SelectMany (p_tipoElemento => p_tipoElemento.GetProperties ()).ToArray ();
       // The field names are the property names with a leading underscore; the constructor and
       // getters find their fields by position, not by name.
       var v_campos = v_propiedades.Select (p_propiedad => v_tipo.DefinirCampo ("_" + p_propiedad.Name, p_propiedad.PropertyType, FieldAttributes.Private)).ToArray ();
@@ -327,8 +327,8 @@ namespace Dalrazo.Bd.OleDb {
 
       var v_campos = p_parametros.Select (p_parametro => v_enumerador.DefinirCampo (p_parametro.Name + "_", p_parametro.ParameterType, FieldAttributes.Private)).ToArray ();
       var v_estado = v_enumerador.DefinirCampo ("estado_", typeof (int), FieldAttributes.Private);
-      var v_tipoResultado__IEnumerator_Current = p_tipoResultado.GetGenericArguments () [0];
-      var v_current = v_enumerador.DefinirCampo ("current_", v_tipoResultado__IEnumerator_Current, FieldAttributes.Private);
+      var v_tipoRegistro = p_tipoResultado.GetGenericArguments () [0];
+      var v_current = v_enumerador.DefinirCampo ("current_", v_tipoRegistro, FieldAttributes.Private);
 
       var v_comando = v_enumerador.DefinirCampo ("command_", typeof (System.Data.IDbCommand), FieldAttributes.Private);
       var v_dataReader = v_enumerador.DefinirCampo ("dataReader_", typeof (System.Data.IDataReader), FieldAttributes.Private);
@@ -347,7 +347,7 @@ namespace Dalrazo.Bd.OleDb {
         p_this => Sentencia.Return (Expresion.Campo (p_this, v_current))).Sobrecarga (typeof (System.Collections.IEnumerator).GetProperty ("Current").GetGetMethod ())));
       v_enumerador.Insertar (new Metodo ("Reset", MethodAttributes.Public | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot, typeof (void), DefinicionParametroMetodo.ParametrosVacios,
         p_this => Sentencia.Luego (Sentencia.Throw (Instancia (typeof (NotSupportedException))), Sentencia.Return ())));
-      v_enumerador.Insertar (new Propiedad ("Current", PropertyAttributes.None, new Metodo ("get_Current", MethodAttributes.Private | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName, v_tipoResultado__IEnumerator_Current,
+      v_enumerador.Insertar (new Propiedad ("Current", PropertyAttributes.None, new Metodo ("get_Current", MethodAttributes.Private | MethodAttributes.Final | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.SpecialName, v_tipoRegistro,
         DefinicionParametroMetodo.ParametrosVacios, p_this => Sentencia.Return (Expresion.Campo (p_this, v_current))).Sobrecarga (v_tipoEnumerator.GetProperty ("Current").GetGetMethod ())));
 
       // The SQL delegate is passed on only so its parameter names can be used.

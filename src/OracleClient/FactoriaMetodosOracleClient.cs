@@ -260,7 +260,7 @@ namespace Dalrazo.Bd.OracleClient
                                                          new { Parametro= p_parametro, Campo= p_campo,
                                                                ParametroBd= new Variable(typeof(IDataParameter)), Descriptor= ObtenerDescriptor(p_tipos, p_parametro.ParameterType) })
                                            .ToArray();
-            var v_propiedades_ = v_propiedades.Select((p_propiedad, p_indice) => new {Descriptor= ObtenerDescriptor(p_tipos, p_propiedad.PropertyType), Posicion= p_indice}).ToArray();
+            var v_descriptores = v_propiedades.Select((p_propiedad, p_indice) => new {Descriptor= ObtenerDescriptor(p_tipos, p_propiedad.PropertyType), Posicion= p_indice}).ToArray();
             var v_resultado = new Variable(typeof(bool));
             p_enumerador.Insertar(
                     new Metodo("MoveNext", 
@@ -341,7 +341,7 @@ namespace Dalrazo.Bd.OracleClient
                         return Sentencia.LuegoSi(v_lectura
                                                , p_config.Traza
                                                , () => Sentencia.Llamada("WriteLine", typeof(Trace), Expresion.Llamada("Format", typeof(string), Expresion.Propiedad("InvariantCulture", typeof(CultureInfo)), Expresion.Texto(String.Format("    {0}", v_propiedades.Select((propertyInfo, index) => "{" + index.ToString() + "}").Aggregate((a,b) => a + "\t" + b))), Expresion.Array<Object>(v_propiedades.Select((p_propiedad, p_indice) => Expresion.Llamada(v_dataReader, "get_Item", typeof(IDataRecord), Expresion.Entero(p_indice))).ToArray()))))
-                                        .Luego(Sentencia.Asignacion(Expresion.Campo(p_this, p_current), Expresion.Instancia(p_tipoElemento, v_propiedades_.Select(p_propiedad => Expresion.ComoValorNet(Expresion.Llamada(v_dataReader, "get_Item", typeof(IDataRecord), Expresion.Entero(p_propiedad.Posicion)), p_propiedad.Descriptor)).ToArray())))
+                                        .Luego(Sentencia.Asignacion(Expresion.Campo(p_this, p_current), Expresion.Instancia(p_tipoElemento, v_descriptores.Select(p_propiedad => Expresion.ComoValorNet(Expresion.Llamada(v_dataReader, "get_Item", typeof(IDataRecord), Expresion.Entero(p_propiedad.Posicion)), p_propiedad.Descriptor)).ToArray())))
                                         .Luego(Sentencia.Return(Expresion.Entero(1)));
                     }));
         }
